@@ -63,7 +63,7 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             _fromFile = ReadFile();
-            foreach (var entry in _entries.Values.ToArray())
+            foreach (var entry in _entries.Values)
                 if (_fromFile.TryGetValue(entry.Definition, out string text)) entry.SetText(text);
         }
 

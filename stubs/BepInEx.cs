@@ -69,7 +69,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            lock (Output) Output.WriteLine("[" + level.PadRight(7) + ":" + _source + "] " + data);
+            Output.WriteLine("[" + level.PadRight(7) + ":" + _source + "] " + data);
         }
     }
 }

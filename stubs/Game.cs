@@ -75,7 +75,7 @@ public sealed class Player : Character
 
     public void Message(MessageHud.MessageType type, string msg, int amount, Sprite icon, bool playSound)
     {
-        lock (MessageHud.Output) MessageHud.Output.WriteLine("[" + type + "] " + msg);
+        MessageHud.Output.WriteLine("[" + type + "] " + msg);
     }
 }
 

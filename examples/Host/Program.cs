@@ -103,7 +103,7 @@ public static class Program
     /// <summary>As the F1 config window does: draws the entry's custom drawer, its button clicked.</summary>
     private static void Click(ConfigFile config, string key)
     {
-        foreach (var definition in config.Keys.Where(d => d.Key == key).ToArray())
+        foreach (var definition in config.Keys.Where(d => d.Key == key))
         {
             var entry = config[definition];
             foreach (object tag in entry.Description.Tags)
