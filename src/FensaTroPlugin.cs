@@ -293,8 +293,9 @@ namespace FensaTro
             // file event, so a burst of writes from one save causes a single reload.
             if (at == 0 || DateTime.UtcNow.Ticks - at <= 4000000L)
                 return;
-            // Cleared before the checks below, so an event that is skipped is not handled again.
-            Interlocked.Exchange(ref _reloadAtTicks, 0L);
+            // Cleared before the checks below, so an event that is skipped is not handled again. Only
+            // this stamp is cleared: a newer event stamped meanwhile stays for its own reload.
+            Interlocked.CompareExchange(ref _reloadAtTicks, 0L, at);
             long last = Interlocked.Read(ref _lastSettingChangeTicks);
             // 20,000,000 ticks is 2 s. A file event within 2 s of a UI change counts as the
             // plugin's own save and is not reloaded.
@@ -569,11 +570,12 @@ namespace FensaTro
                 Logger.LogWarning("No encuentro la textura de suciedad '" + path + "'. Uso la de vanilla.");
                 return null;
             }
+            Texture2D tex = null;
             try
             {
                 // The 2x2 size is only a placeholder that LoadImage replaces with the size of the
                 // image. Mipmaps are on, and linear is false, so the texture is sRGB.
-                Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, true, false);
+                tex = new Texture2D(2, 2, TextureFormat.RGBA32, true, false);
                 if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(full), false))
                 {
                     Destroy(tex);
@@ -590,6 +592,7 @@ namespace FensaTro
             }
             catch (Exception ex)
             {
+                if (tex != _customTex) Destroy(tex);
                 Logger.LogWarning("Error al cargar la textura de suciedad: " + ex.Message);
             }
             return _customTex;

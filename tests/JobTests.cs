@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -76,9 +77,10 @@ namespace FensaTro.Tests
         [Fact]
         public void CustomLensDirt_UsesTheImageAndKeepsVanillaForMissingOrUnreadableFiles()
         {
+            byte[] png = Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAYAAAB/qH1jAAAAEUlEQVR42mNoaGj4j4wZ0AUATbUT+TaeRfsAAAAASUVORK5CYII=");
             var good = new Session("[LensDirt]\nCustomTexture = dirt.png\n");
-            File.WriteAllBytes(Path.Combine(good.ConfigDir, "dirt.png"), Convert.FromBase64String(
-                "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAYAAAB/qH1jAAAAEUlEQVR42mNoaGj4j4wZ0AUATbUT+TaeRfsAAAAASUVORK5CYII="));
+            File.WriteAllBytes(Path.Combine(good.ConfigDir, "dirt.png"), png);
             var b = good.Run("frames 1").Blooms[0];
             Assert.Equal(("FensaTro_LensDirt", "4x2"), (b["dirtTexture"], b["size"]));
 
@@ -89,7 +91,31 @@ namespace FensaTro.Tests
             File.WriteAllText(Path.Combine(bad.ConfigDir, "bad.png"), "not an image");
             Assert.Equal("LensDirt", bad.Run("frames 1").Blooms[0]["dirtTexture"]);
             Assert.Contains("No pude leer la imagen 'bad.png'", bad.Output);
+
+            // Locked while another program saves it: the texture made for it is destroyed again.
+            var locked = new Session("[LensDirt]\nCustomTexture = dirt.png\n");
+            string lockedPath = Path.Combine(locked.ConfigDir, "dirt.png");
+            File.WriteAllBytes(lockedPath, png);
+            var harmony = new Harmony("fensatro.tests.dirt");
+            Type unityObject = null;
+            Made.Clear();
+            using (new FileStream(lockedPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                locked.Run((Action)(() =>
+                {
+                    unityObject = locked.Context.Assemblies.Single(a => a.GetName().Name == "Stubs").GetType("UnityEngine.Object");
+                    harmony.Patch(AccessTools.Constructor(unityObject.Assembly.GetType("UnityEngine.Texture2D"),
+                        new[] { typeof(int), typeof(int), unityObject.Assembly.GetType("UnityEngine.TextureFormat"), typeof(bool), typeof(bool) }),
+                        postfix: new HarmonyMethod(typeof(JobTests), nameof(Make)));
+                }), "frames 1", (Action)(() => harmony.UnpatchAll("fensatro.tests.dirt")));
+            Assert.Equal("LensDirt", locked.Blooms[0]["dirtTexture"]);
+            Assert.Contains("Error al cargar la textura de suciedad", locked.Output);
+            Assert.Single(Made);
+            Assert.False((bool)unityObject.GetMethod("op_Implicit").Invoke(null, new[] { Made[0] }));
         }
+
+        private static readonly List<object> Made = new List<object>();
+
+        private static void Make(object __instance) => Made.Add(__instance);
 
         [Fact]
         public void ToggleKey_SwitchesToVanillaAndBackWithAMessage()
