@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using Xunit;
 using static FensaTro.Tests.Session;
@@ -96,21 +97,17 @@ namespace FensaTro.Tests
             var locked = new Session("[LensDirt]\nCustomTexture = dirt.png\n");
             string lockedPath = Path.Combine(locked.ConfigDir, "dirt.png");
             File.WriteAllBytes(lockedPath, png);
+            var stubs = locked.Context.LoadFromAssemblyName(new AssemblyName("Stubs"));
             var harmony = new Harmony("fensatro.tests.dirt");
-            Type unityObject = null;
             Made.Clear();
+            // Patched once the host has made its own texture, so only the plug-in's are counted.
             using (new FileStream(lockedPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                locked.Run((Action)(() =>
-                {
-                    unityObject = locked.Context.Assemblies.Single(a => a.GetName().Name == "Stubs").GetType("UnityEngine.Object");
-                    harmony.Patch(AccessTools.Constructor(unityObject.Assembly.GetType("UnityEngine.Texture2D"),
-                        new[] { typeof(int), typeof(int), unityObject.Assembly.GetType("UnityEngine.TextureFormat"), typeof(bool), typeof(bool) }),
-                        postfix: new HarmonyMethod(typeof(JobTests), nameof(Make)));
-                }), "frames 1", (Action)(() => harmony.UnpatchAll("fensatro.tests.dirt")));
+                locked.Run((Action)(() => harmony.Patch(AccessTools.GetDeclaredConstructors(stubs.GetType("UnityEngine.Texture2D")).Single(),
+                    postfix: new HarmonyMethod(typeof(JobTests), nameof(Make)))), "frames 1", (Action)(() => harmony.UnpatchAll("fensatro.tests.dirt")));
             Assert.Equal("LensDirt", locked.Blooms[0]["dirtTexture"]);
             Assert.Contains("Error al cargar la textura de suciedad", locked.Output);
             Assert.Single(Made);
-            Assert.False((bool)unityObject.GetMethod("op_Implicit").Invoke(null, new[] { Made[0] }));
+            Assert.False((bool)stubs.GetType("UnityEngine.Object").GetMethod("op_Implicit").Invoke(null, new[] { Made[0] }));
         }
 
         private static readonly List<object> Made = new List<object>();
