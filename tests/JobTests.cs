@@ -99,11 +99,14 @@ namespace FensaTro.Tests
             File.WriteAllBytes(lockedPath, png);
             var stubs = locked.Context.LoadFromAssemblyName(new AssemblyName("Stubs"));
             var harmony = new Harmony("fensatro.tests.dirt");
+            Action count = () => harmony.Patch(
+                AccessTools.GetDeclaredConstructors(stubs.GetType("UnityEngine.Texture2D")).Single(),
+                postfix: new HarmonyMethod(typeof(JobTests), nameof(Make)));
+            Action stop = () => harmony.UnpatchAll("fensatro.tests.dirt");
             Made.Clear();
             // Patched once the host has made its own texture, so only the plug-in's are counted.
             using (new FileStream(lockedPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                locked.Run((Action)(() => harmony.Patch(AccessTools.GetDeclaredConstructors(stubs.GetType("UnityEngine.Texture2D")).Single(),
-                    postfix: new HarmonyMethod(typeof(JobTests), nameof(Make)))), "frames 1", (Action)(() => harmony.UnpatchAll("fensatro.tests.dirt")));
+                locked.Run(count, "frames 1", stop);
             Assert.Equal("LensDirt", locked.Blooms[0]["dirtTexture"]);
             Assert.Contains("Error al cargar la textura de suciedad", locked.Output);
             Assert.Single(Made);
