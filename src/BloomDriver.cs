@@ -379,8 +379,8 @@ namespace FensaTro
             string bloom = "?";
             try
             {
-                var gsm = GameBloomFlag();
-                bloom = gsm.HasValue ? gsm.Value.ToString() : "desconocido";
+                var flag = GameBloomFlag();
+                bloom = flag.HasValue ? flag.Value.ToString() : "desconocido";
             }
             catch { }
 
