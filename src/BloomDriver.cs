@@ -417,12 +417,12 @@ namespace FensaTro
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool ProbeGraphics()
         {
-            var settings = GraphicsSettingsManager.Instance;
-            if (settings == null) return false;
-            bool bloom = settings.ActiveSettings.m_bloom; // fuerza la lectura del campo
+            var gsm = GraphicsSettingsManager.Instance;
+            if (gsm == null) return false;
+            _ = gsm.ActiveSettings.m_bloom; // fuerza la lectura del campo
             // Always true once the read succeeds; the probe only checks that the field can be
             // accessed.
-            return bloom || !bloom;
+            return true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
