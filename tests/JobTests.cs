@@ -102,7 +102,7 @@ namespace FensaTro.Tests
             Action count = () => harmony.Patch(
                 AccessTools.GetDeclaredConstructors(stubs.GetType("UnityEngine.Texture2D")).Single(),
                 postfix: new HarmonyMethod(typeof(JobTests), nameof(Make)));
-            Action stop = () => harmony.UnpatchAll("fensatro.tests.dirt");
+            Action stop = () => harmony.UnpatchAll(harmony.Id);
             Made.Clear();
             // Patched once the host has made its own texture, so only the plug-in's are counted.
             using (new FileStream(lockedPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
@@ -190,7 +190,7 @@ namespace FensaTro.Tests
             Action fail = () => harmony.Patch(
                 AccessTools.Method(s.Context.Assemblies.Single(a => a.GetName().Name == "FensaTro").GetType("FensaTro.BloomDriver"), "Apply"),
                 prefix: new HarmonyMethod(typeof(JobTests), nameof(Fail)));
-            Action heal = () => harmony.UnpatchAll("fensatro.tests");
+            Action heal = () => harmony.UnpatchAll(harmony.Id);
             s.Run("frames 1", fail, "frames 4", heal, "frames 1", fail, "frames 4", heal, "frames 1");
             Assert.Equal("0.4", s.Blooms[4]["intensity"]);
             Assert.DoesNotContain("se desactivo solo", s.Output);
